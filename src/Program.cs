@@ -173,6 +173,7 @@ namespace Velsavo
 
                 webSocket.Options.UseDefaultCredentials = true;
                 webSocket.Options.Credentials = CredentialCache.DefaultCredentials;
+                webSocket.Options.Proxy = WebRequest.DefaultWebProxy;
                 webSocket.Options.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
                 await webSocket.ConnectAsync(new Uri(uri), CancellationToken.None);
@@ -274,7 +275,7 @@ namespace Velsavo
                         }
 
                         // Every message is logged, including ones without a recognised command.
-                        LogUtil.Info(data.ToString());
+                        LogUtil.Info(json);
                     }
                 }
             } while (true);
