@@ -15,12 +15,12 @@ namespace Velsavo.Tests
     // stubs/server.js on a port of its own; it prints what it sees and sends each line written to it.
     public class StandIn : IDisposable
     {
+        public static string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/");
         public List<string> output = new List<string>();
         private Process node;
 
         public StandIn(int port, string version)
         {
-            string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/");
             ProcessStartInfo info = new ProcessStartInfo("node", string.Format("server.js \"{{\\\"nome\\\":\\\"Alfa\\\"}}\" {0} server.js", version));
             info.WorkingDirectory = stubs;
             info.EnvironmentVariables["PORT"] = port.ToString();
@@ -148,7 +148,7 @@ namespace Velsavo.Tests
                 WaitFor(() => Log().Contains("\"newer\":1"));
                 Settings.server = "127.0.0.1:18090";
             }
-            Assert.Equal(File.ReadAllText("../../../../stubs/server.js"), File.ReadAllText(setup));
+            Assert.Equal(File.ReadAllText(StandIn.stubs + "server.js"), File.ReadAllText(setup));
         }
 
         [Fact]
