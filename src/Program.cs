@@ -73,11 +73,11 @@ namespace Velsavo
                     // Exit is called from the power-event handler. The warning is logged
                     // afterwards, while shutdown is in progress.
                     Application.Exit();
-                    LogUtil.Warn(string.Format("Suspended"));
+                    LogUtil.Warn("Suspended");
                 }
                 else if (e.Mode == PowerModes.Resume)
                 {
-                    LogUtil.Warn(string.Format("Resumed"));
+                    LogUtil.Warn("Resumed");
                 }
             };
 
